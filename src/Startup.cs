@@ -114,7 +114,7 @@ namespace Ixdalin.Ace.IdentityServer
                 .AddCustomTokenRequestValidator<CustomTokenRequestValidator>();
 
             // ReturnUrlParser customization
-            services.AddTransient<IReturnUrlParser, ReturnUrlParser>();
+            services.AddTransient<IReturnUrlParser, Validators.ReturnUrlParser>();
 
             // In production, the React files will be served from this directory
             services.AddSpaStaticFiles(configuration =>
