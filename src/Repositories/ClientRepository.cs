@@ -1,3 +1,5 @@
+using Ixdalin.Ace.Hosting.Common;
+using Ixdalin.Ace.Hosting.Constants;
 using Ixdalin.Ace.IdentityServer.Configuration;
 using Ixdalin.Ace.IdentityServer.Policies;
 using IdentityServer4.Models;
@@ -180,7 +182,9 @@ namespace Ixdalin.Ace.IdentityServer.Repositories
                 AllowedGrantTypes = allowedGrantTypes,
                 ClientSecrets =
                 {
-                    new Secret()
+                    new Secret(string.IsNullOrEmpty(apiConfig.Secret)
+                        ? RegistryHelper.GetKeyValue($"{PathConstants.ApiKeysPath}\\{apiConfig.DisplayName}", "ApiClientSecretHash")
+                        : apiConfig.Secret.Sha256())
                 },
 
                 AllowedScopes = allowedScopes,

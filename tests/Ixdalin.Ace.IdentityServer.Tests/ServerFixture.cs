@@ -33,6 +33,10 @@ namespace Ixdalin.Ace.IdentityServer.Tests
             using (var rsa = RSA.Create(2048))
             {
                 var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                // Without the key identifiers the chain is not trusted from CurrentUser\Root.
+                var keyIdentifier = new X509SubjectKeyIdentifierExtension(request.PublicKey, false);
+                request.CertificateExtensions.Add(keyIdentifier);
+                request.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromSubjectKeyIdentifier(keyIdentifier));
                 var created = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
                 _certificate = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable);
             }
@@ -84,16 +88,20 @@ namespace Ixdalin.Ace.IdentityServer.Tests
         }
 
         /// <summary>
-        /// Writes a user whose password is hashed the way AceHashValidator checks it: the
-        /// iteration count in 95 hex digits, a 32-digit salt, then the PBKDF2 (HMAC-SHA512) key.
+        /// Hashes a password the way AceHashValidator checks it: the iteration count in 95 hex
+        /// digits, a 32-digit salt, then the PBKDF2 (HMAC-SHA512) key.
         /// </summary>
-        public async Task AddUserAsync(string logonName, string password, string validFrom = null, string validThru = null)
+        public static string HashPassword(string password)
         {
             var salt = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
             var key = Rfc2898DeriveBytes.Pbkdf2(password, System.Text.Encoding.UTF8.GetBytes(salt), 1000, HashAlgorithmName.SHA512, 64);
-            var hash = 1000.ToString("x").PadLeft(95, '0') + salt + Convert.ToHexString(key);
-            await ExecuteAsync("INSERT INTO [bsUser].[Users] (USERID, PERSID, LOGONNAME, PASSWORD, VALIDFROM, VALIDTHRU) VALUES (@id, @id, @name, @hash, @from, @thru)",
-                ("@id", "id-" + logonName), ("@name", logonName), ("@hash", hash), ("@from", validFrom), ("@thru", validThru));
+            return 1000.ToString("x").PadLeft(95, '0') + salt + Convert.ToHexString(key);
+        }
+
+        public Task AddUserAsync(string logonName, string password, string validFrom = null, string validThru = null)
+        {
+            return ExecuteAsync("INSERT INTO [bsUser].[Users] (USERID, PERSID, LOGONNAME, PASSWORD, VALIDFROM, VALIDTHRU) VALUES (@id, @id, @name, @hash, @from, @thru)",
+                ("@id", "id-" + logonName), ("@name", logonName), ("@hash", HashPassword(password)), ("@from", validFrom), ("@thru", validThru));
         }
 
         public async Task ExecuteAsync(string sql, params (string Name, string Value)[] parameters)
@@ -118,7 +126,8 @@ namespace Ixdalin.Ace.IdentityServer.Tests
                 values.Add(new KeyValuePair<string, string>(name, value));
             }
             var response = await client.PostAsync(path, new FormUrlEncodedContent(values));
-            return (response.StatusCode, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement);
+            var body = await response.Content.ReadAsStringAsync();
+            return (response.StatusCode, body.Length == 0 ? default : JsonDocument.Parse(body).RootElement);
         }
 
         public static Task<(HttpStatusCode Status, JsonElement Json)> PasswordGrantAsync(HttpClient client, string userName, string password, string scope = "openid AccessApi")
