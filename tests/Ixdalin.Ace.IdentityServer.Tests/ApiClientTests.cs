@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using Ixdalin.Ace.Hosting.Common;
 using Ixdalin.Ace.Hosting.Constants;
 using Ixdalin.Ace.IdentityServer.Extensions;
+using Microsoft.AspNetCore.WebUtilities;
 using Xunit;
 
 namespace Ixdalin.Ace.IdentityServer.Tests
@@ -136,10 +137,8 @@ namespace Ixdalin.Ace.IdentityServer.Tests
 
         private static List<Claim> ReadClaims(string jwt)
         {
-            var payload = jwt.Split('.')[1].Replace('-', '+').Replace('_', '/');
-            payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
             var claims = new List<Claim>();
-            foreach (var property in JsonDocument.Parse(Convert.FromBase64String(payload)).RootElement.EnumerateObject())
+            foreach (var property in JsonDocument.Parse(Base64UrlTextEncoder.Decode(jwt.Split('.')[1])).RootElement.EnumerateObject())
             {
                 var values = property.Value.ValueKind == JsonValueKind.Array ? property.Value.EnumerateArray().ToList() : new List<JsonElement> { property.Value };
                 claims.AddRange(values.Select(e => new Claim(property.Name, e.ToString())));
