@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace Ixdalin.Ace.IdentityServer.Models
@@ -51,6 +52,7 @@ namespace Ixdalin.Ace.IdentityServer.Models
             get
             {
                 if (string.IsNullOrEmpty(ValidFromString) || ValidFromString.Length != 8) return null;
+                if (!DateTime.TryParseExact(ValidFromString, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _)) return null;
                 var year = 0;
                 var month = 0;
                 var day = 0;
@@ -69,6 +71,7 @@ namespace Ixdalin.Ace.IdentityServer.Models
             get
             {
                 if (string.IsNullOrEmpty(ValidUntilString) || ValidUntilString.Length != 8) return null;
+                if (!DateTime.TryParseExact(ValidUntilString, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _)) return null;
                 var year = 0;
                 var month = 0;
                 var day = 0;

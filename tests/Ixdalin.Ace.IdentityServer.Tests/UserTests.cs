@@ -24,14 +24,18 @@ namespace Ixdalin.Ace.IdentityServer.Tests
             _fixture = fixture;
         }
 
-        [Fact]
-        public async Task PasswordGrant_GivesTokensForAGoodLogin_AndTheRefreshTokenGivesNewOnes()
+        [Theory]
+        [InlineData(null, null)]
+        [InlineData("2020AB01", null)] // dates that are not dates count as absent
+        [InlineData(null, "20260231")]
+        public async Task PasswordGrant_GivesTokensForAGoodLogin_AndTheRefreshTokenGivesNewOnes(string validFrom, string validThru)
         {
-            await _fixture.AddUserAsync("grant-user", "Pa55word!");
+            var name = $"grant-user{validFrom}{validThru}";
+            await _fixture.AddUserAsync(name, "Pa55word!", validFrom, validThru);
             using (var server = _fixture.CreateServer())
             {
                 var client = ServerFixture.CreateClient(server);
-                var (status, json) = await ServerFixture.PasswordGrantAsync(client, "grant-user", "Pa55word!", "openid AccessApi offline_access");
+                var (status, json) = await ServerFixture.PasswordGrantAsync(client, name, "Pa55word!", "openid AccessApi offline_access");
                 Assert.Equal(HttpStatusCode.OK, status);
                 Assert.False(json.TryGetProperty("user_expires_in", out _));
 
