@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Ixdalin.Ace.Core.Queries;
 using Ixdalin.Ace.Hosting;
 using Ixdalin.Ace.Hosting.Common;
@@ -198,10 +199,8 @@ namespace Ixdalin.Ace.IdentityServer
                 var clientValue = client.Value;
                 if (clientValue.RequireClientSecret)
                 {
-                    clientValue.ClientSecrets = new List<IdentityServer4.Models.Secret>()
-                    {
-                        new IdentityServer4.Models.Secret("secret".Sha256())
-                    };
+                    clientValue.ClientSecrets = clientValue.ClientSecrets
+                        .Select(secret => new IdentityServer4.Models.Secret(secret.Value.Sha256(), secret.Description, secret.Expiration)).ToList();
                 }
             }
             services.AddSingleton(clientOptions);

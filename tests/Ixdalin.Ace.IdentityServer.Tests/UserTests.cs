@@ -46,6 +46,23 @@ namespace Ixdalin.Ace.IdentityServer.Tests
             }
         }
 
+        [Fact]
+        public async Task PasswordGrant_TakesTheClientSecretFromTheSettings()
+        {
+            await _fixture.AddUserAsync("secret-user", "Pa55word!");
+            var settings = new Dictionary<string, string> { ["ClientOptions:Clients:AceClient:ClientSecrets:0:Value"] = "other" };
+            using (var server = _fixture.CreateServer(settings: settings))
+            {
+                var client = ServerFixture.CreateClient(server);
+                var (status, json) = await ServerFixture.PasswordGrantAsync(client, "secret-user", "Pa55word!");
+                Assert.Equal(HttpStatusCode.BadRequest, status);
+                Assert.Equal("invalid_client", json.GetProperty("error").GetString());
+                (status, _) = await ServerFixture.PostFormAsync(client, "/connect/token", ("grant_type", "password"), ("client_id", "AceClient"),
+                    ("client_secret", "other"), ("username", "secret-user"), ("password", "Pa55word!"), ("scope", "openid"));
+                Assert.Equal(HttpStatusCode.OK, status);
+            }
+        }
+
         [Theory]
         [InlineData("refused-user", "wrong", null, null, "Invalid username or password")]
         [InlineData("unknown-user", "Pa55word!", null, null, "Invalid username or password")]
