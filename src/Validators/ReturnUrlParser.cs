@@ -2,10 +2,12 @@ using System;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Threading.Tasks;
+using IdentityServer4.Extensions;
 using IdentityServer4.Models;
 using IdentityServer4.Services;
 using IdentityServer4.Validation;
 using Microsoft.Extensions.Logging;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;
 using System.Collections.Generic;
 using Microsoft.Extensions.Primitives;
@@ -17,12 +19,15 @@ namespace Ixdalin.Ace.IdentityServer.Validators
     {
         private readonly IAuthorizeRequestValidator _validator;
         private readonly ILogger<ReturnUrlParser> _logger;
+        private readonly IHttpContextAccessor _httpContextAccessor;
 
         public ReturnUrlParser(IAuthorizeRequestValidator validator
-            , ILogger<ReturnUrlParser> logger)
+            , ILogger<ReturnUrlParser> logger
+            , IHttpContextAccessor httpContextAccessor)
         {
             _validator = validator ?? throw new ArgumentNullException(nameof(validator));
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
+            _httpContextAccessor = httpContextAccessor ?? throw new ArgumentNullException(nameof(httpContextAccessor));
         }
 
         /// <summary>
@@ -46,20 +51,29 @@ namespace Ixdalin.Ace.IdentityServer.Validators
         }
 
         /// <summary>
-        /// Only the path before '?' is checked, so a query string cannot fake the endpoint suffix.
-        /// The comparison is ordinal, so it is case-sensitive. A null returnUrl throws here.
+        /// Only a local address, or one on this server's own origin, is accepted; a null returnUrl
+        /// is not. Only the path before '?' is checked, so a query string cannot fake the endpoint
+        /// suffix. The comparison is ordinal, so it is case-sensitive.
         /// </summary>
         public bool IsValidReturnUrl(string returnUrl)
         {
-            int index = returnUrl.IndexOf('?');
-            if (index >= 0)
+            var origin = _httpContextAccessor.HttpContext?.GetIdentityServerHost();
+            if (origin != null && returnUrl?.StartsWith(origin, StringComparison.OrdinalIgnoreCase) == true)
             {
-                returnUrl = returnUrl.Substring(0, index);
+                returnUrl = returnUrl.Substring(origin.Length);
             }
-            if (returnUrl.EndsWith("connect/authorize", StringComparison.Ordinal) ||
-                returnUrl.EndsWith("connect/authorize/callback", StringComparison.Ordinal))
+            if (returnUrl.IsLocalUrl())
             {
-                return true;
+                int index = returnUrl.IndexOf('?');
+                if (index >= 0)
+                {
+                    returnUrl = returnUrl.Substring(0, index);
+                }
+                if (returnUrl.EndsWith("connect/authorize", StringComparison.Ordinal) ||
+                    returnUrl.EndsWith("connect/authorize/callback", StringComparison.Ordinal))
+                {
+                    return true;
+                }
             }
 
             _logger.LogError("returnUrl is not valid url : " + returnUrl);
