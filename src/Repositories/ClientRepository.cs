@@ -133,7 +133,7 @@ namespace Ixdalin.Ace.IdentityServer.Repositories
                     RedirectUris = redirectUris,
                     PostLogoutRedirectUris = postLogoutRedirectUris,
                     AllowedCorsOrigins = allowedCorsOrigins,
-                    RequirePkce = false,
+                    RequirePkce = true,
                 };
 
                 clients.Add(clientConfig);

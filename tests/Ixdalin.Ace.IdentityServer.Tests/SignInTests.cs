@@ -12,9 +12,13 @@ namespace Ixdalin.Ace.IdentityServer.Tests
     [Collection("Server")]
     public class SignInTests
     {
+        private const string Callback = "https://localhost/connect/authorize/callback";
         private const string RedirectUri = "https://localhost:44301/swagger/oauth2-redirect.html";
         private const string Authorize = "/connect/authorize?client_id=AccessApiSwaggerClient&redirect_uri=" + RedirectUri +
-            "&response_type=code&scope=openid%20AccessApi&state=x";
+            "&response_type=code&scope=openid%20AccessApi&state=x&code_challenge_method=S256&code_challenge=" + Challenge;
+        // The proof key pair of RFC 7636's example.
+        private const string Verifier = "dBjftJeZ4CVP-mB92K27uhbUJU1p1r_wW1gFWFOEjXk";
+        private const string Challenge = "E9Melhoa2OwvFrEMTJguCHaoeK1t8URWbuGJSstw-cM";
         private readonly ServerFixture _fixture;
 
         public SignInTests(ServerFixture fixture)
@@ -37,20 +41,20 @@ namespace Ixdalin.Ace.IdentityServer.Tests
         }
 
         [Theory]
-        [InlineData(true, "pw", null, 200, "NO_CONTEXT_FOUND")]
-        [InlineData(false, "wrong", null, 401, "ERR_WRONG_USERNAME_OR_PASSWORD")]
-        [InlineData(false, "pw", -1, 401, "ERR_USER_IS_BLOCKED")]
-        [InlineData(false, "pw", 1, 401, "ERR_USER_IS_BLOCKED")]
-        public async Task Login_RefusesWithoutSigningIn(bool otherEndpoint, string password, int? days, int status, string error)
+        [InlineData("https://localhost/connect/endsession", "pw", null, 200, "NO_CONTEXT_FOUND")]
+        [InlineData("https://elsewhere.example/connect/authorize/callback", "pw", null, 200, "NO_CONTEXT_FOUND")]
+        [InlineData(null, "pw", null, 200, "NO_CONTEXT_FOUND")]
+        [InlineData(Callback, "wrong", null, 401, "ERR_WRONG_USERNAME_OR_PASSWORD")]
+        [InlineData(Callback, "pw", -1, 401, "ERR_USER_IS_BLOCKED")]
+        [InlineData(Callback, "pw", 1, 401, "ERR_USER_IS_BLOCKED")]
+        public async Task Login_RefusesWithoutSigningIn(string address, string password, int? days, int status, string error)
         {
             using (var server = _fixture.CreateServer())
             {
                 var client = ServerFixture.CreateClient(server);
                 var returnUrl = await AuthorizeAsync(client);
-                if (otherEndpoint)
-                {
-                    returnUrl = returnUrl.Replace("/connect/authorize/callback", "/connect/endsession");
-                }
+                // The return URL's address before its query is replaced; null sends none.
+                returnUrl = address == null ? null : address + returnUrl.Substring(returnUrl.IndexOf('?'));
                 var name = "u" + Guid.NewGuid();
                 var day = $"{DateTime.Now.AddDays(days ?? 0):yyyyMMdd}";
                 await _fixture.AddUserAsync(name, "pw", days > 0 ? day : null, days < 0 ? day : null);
@@ -103,9 +107,10 @@ namespace Ixdalin.Ace.IdentityServer.Tests
         }
 
         [Theory]
-        [InlineData("Nobody", RedirectUri)]
-        [InlineData("AccessApiSwaggerClient", "https://elsewhere.example/")]
-        public async Task Error_GivesTheErrorWithoutItsDescription(string clientId, string redirectUri)
+        [InlineData("Nobody", RedirectUri, "unauthorized_client")]
+        [InlineData("AccessApiSwaggerClient", "https://elsewhere.example/", "unauthorized_client")]
+        [InlineData("AccessApiSwaggerClient", RedirectUri, "invalid_request")] // no PKCE code challenge
+        public async Task Error_GivesTheErrorWithoutItsDescription(string clientId, string redirectUri, string error)
         {
             using (var server = _fixture.CreateServer())
             {
@@ -115,7 +120,7 @@ namespace Ixdalin.Ace.IdentityServer.Tests
                 var errorId = QueryHelpers.ParseQuery(location.Query)["errorId"].ToString();
 
                 var json = await client.GetFromJsonAsync<JsonElement>("api/authenticate/error?errorId=" + Uri.EscapeDataString(errorId));
-                Assert.Equal("unauthorized_client", json.GetProperty("error").GetString());
+                Assert.Equal(error, json.GetProperty("error").GetString());
                 Assert.Equal(clientId, json.GetProperty("clientId").GetString());
                 Assert.Equal("An error occurred", json.GetProperty("errorDescription").GetString());
             }
@@ -146,7 +151,7 @@ namespace Ixdalin.Ace.IdentityServer.Tests
             var query = QueryHelpers.ParseQuery(callback.Query);
             Assert.Equal("x", query["state"]);
             var (status, tokens) = await ServerFixture.PostFormAsync(client, "/connect/token", ("grant_type", "authorization_code"),
-                ("client_id", "AccessApiSwaggerClient"), ("code", query["code"]), ("redirect_uri", RedirectUri));
+                ("client_id", "AccessApiSwaggerClient"), ("code", query["code"]), ("redirect_uri", RedirectUri), ("code_verifier", Verifier));
             Assert.Equal(HttpStatusCode.OK, status);
             return (name, tokens);
         }
