@@ -130,9 +130,9 @@ namespace Ixdalin.Ace.IdentityServer.Tests
             return (response.StatusCode, body.Length == 0 ? default : JsonDocument.Parse(body).RootElement);
         }
 
-        public static Task<(HttpStatusCode Status, JsonElement Json)> PasswordGrantAsync(HttpClient client, string userName, string password, string scope = "openid AccessApi")
+        public static Task<(HttpStatusCode Status, JsonElement Json)> PasswordGrantAsync(HttpClient client, string userName, string password, string scope = "openid AccessApi", string clientSecret = "secret")
         {
-            return PostFormAsync(client, "/connect/token", ("grant_type", "password"), ("client_id", "AceClient"), ("client_secret", "secret"),
+            return PostFormAsync(client, "/connect/token", ("grant_type", "password"), ("client_id", "AceClient"), ("client_secret", clientSecret),
                 ("username", userName), ("password", password), ("scope", scope));
         }
 

@@ -57,8 +57,7 @@ namespace Ixdalin.Ace.IdentityServer.Tests
                 var (status, json) = await ServerFixture.PasswordGrantAsync(client, "secret-user", "Pa55word!");
                 Assert.Equal(HttpStatusCode.BadRequest, status);
                 Assert.Equal("invalid_client", json.GetProperty("error").GetString());
-                (status, _) = await ServerFixture.PostFormAsync(client, "/connect/token", ("grant_type", "password"), ("client_id", "AceClient"),
-                    ("client_secret", "other"), ("username", "secret-user"), ("password", "Pa55word!"), ("scope", "openid"));
+                (status, _) = await ServerFixture.PasswordGrantAsync(client, "secret-user", "Pa55word!", clientSecret: "other");
                 Assert.Equal(HttpStatusCode.OK, status);
             }
         }
