@@ -62,18 +62,15 @@ namespace Ixdalin.Ace.IdentityServer.Validators
             {
                 returnUrl = returnUrl.Substring(origin.Length);
             }
-            if (returnUrl.IsLocalUrl())
+            int index = returnUrl?.IndexOf('?') ?? -1;
+            if (index >= 0)
             {
-                int index = returnUrl.IndexOf('?');
-                if (index >= 0)
-                {
-                    returnUrl = returnUrl.Substring(0, index);
-                }
-                if (returnUrl.EndsWith("connect/authorize", StringComparison.Ordinal) ||
-                    returnUrl.EndsWith("connect/authorize/callback", StringComparison.Ordinal))
-                {
-                    return true;
-                }
+                returnUrl = returnUrl.Substring(0, index);
+            }
+            if (returnUrl.IsLocalUrl() && (returnUrl.EndsWith("connect/authorize", StringComparison.Ordinal) ||
+                returnUrl.EndsWith("connect/authorize/callback", StringComparison.Ordinal)))
+            {
+                return true;
             }
 
             _logger.LogError("returnUrl is not valid url : " + returnUrl);
